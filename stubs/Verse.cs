@@ -1,7 +1,8 @@
 // Stand-in for the game (namespaces Verse, Verse.Sound and RimWorld), which no registry serves:
 // only the members this project's code calls, plus the little the game does so that a mod runs:
-// loading a mod folder, a map that ticks and draws its things, pawns with hediffs, equipment and
-// abilities, and melee attacks. Nothing is rendered or heard: draws and sounds are recorded.
+// loading a mod folder, a map that ticks and draws its things, saves kept in memory, pawns with
+// hediffs, equipment and abilities, and melee attacks. Nothing is rendered or heard: draws and
+// sounds are recorded.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -245,6 +246,8 @@ namespace Verse
         {
         }
 
+        public virtual void ExposeData() => Scribe_Values.Look(ref Position, "pos");
+
         protected internal virtual void Tick()
         {
         }
@@ -259,6 +262,19 @@ namespace Verse
         {
             Map?.things.Remove(this);
             Destroyed = true;
+        }
+    }
+
+    /// <summary>Saves named values into Saved while Saving is set, and loads them back from it otherwise.</summary>
+    public static class Scribe_Values
+    {
+        public static bool Saving;
+        public static readonly Dictionary<string, object> Saved = new Dictionary<string, object>();
+
+        public static void Look<T>(ref T value, string label, T defaultValue = default)
+        {
+            if (Saving) Saved[label] = value;
+            else value = Saved.TryGetValue(label, out object saved) ? (T)saved : defaultValue;
         }
     }
 

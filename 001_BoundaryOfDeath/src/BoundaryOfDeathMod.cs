@@ -189,6 +189,14 @@ namespace BoundaryOfDeath
 
         public Vector3 exactPosition;
 
+        // Kept in saves, so a reloaded effect resumes at its place and in its phase.
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Values.Look(ref ageTicks, "ageTicks", 0);
+            Scribe_Values.Look(ref exactPosition, "exactPosition");
+        }
+
         protected override void Tick()
         {
             base.Tick();
