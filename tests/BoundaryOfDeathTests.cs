@@ -24,7 +24,7 @@ namespace BoundaryOfDeath.Tests
         private readonly Pawn target = new Pawn();
         private readonly ThingWithComps weapon = (ThingWithComps)ThingMaker.MakeThing(ThingDef.Named("MeleeWeapon_BoundaryBlade"));
 
-        static BoundaryOfDeathTests() => LoadedModManager.LoadMod(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_BoundaryOfDeath"));
+        static BoundaryOfDeathTests() => LoadedModManager.LoadMod(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../BoundaryOfDeath"));
 
         public BoundaryOfDeathTests()
         {
