@@ -86,8 +86,8 @@ namespace BoundaryOfDeath
             Pawn casterPawn = __instance.CasterPawn;
             if (casterPawn != null && casterPawn.health != null && casterPawn.health.hediffSet != null)
             {
-                Hediff boHediff = casterPawn.health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("Hediff_BoundaryOfDeath"));
-                if (boHediff != null)
+                Hediff boundaryHediff = casterPawn.health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("Hediff_BoundaryOfDeath"));
+                if (boundaryHediff != null)
                 {
                     List<DamageInfo> modifiedInfos = new List<DamageInfo>();
                     // A single roll per call, so all damage entries of one attack are multiplied
@@ -124,7 +124,7 @@ namespace BoundaryOfDeath
 
                     // Removed after the roll whatever the outcome, so each application of the
                     // hediff affects one attack.
-                    casterPawn.health.RemoveHediff(boHediff);
+                    casterPawn.health.RemoveHediff(boundaryHediff);
                 }
             }
         }
@@ -245,11 +245,11 @@ namespace BoundaryOfDeath
             matBlock.SetColor(ShaderPropertyIDs.Color, new Color(1f, 1f, 1f, alpha));
 
             // 0.707 on both axes moves the halves diagonally apart by a distance equal to offset.
-            Vector3 frmVec = new Vector3(offset * 0.707f, 0f, offset * 0.707f);
-            Vector3 bakVec = new Vector3(-offset * 0.707f, 0f, -offset * 0.707f);
+            Vector3 frontVec = new Vector3(offset * 0.707f, 0f, offset * 0.707f);
+            Vector3 backVec = new Vector3(-offset * 0.707f, 0f, -offset * 0.707f);
 
             // Back (B)
-            Vector3 posB = exactPosition + bakVec;
+            Vector3 posB = exactPosition + backVec;
             // Slightly different heights stack the layers: B beneath A, and C above both.
             posB.y = AltitudeLayer.MoteOverhead.AltitudeFor() - 0.01f;
             // The unit plane is scaled to three cells across; the wound below uses four.
@@ -257,7 +257,7 @@ namespace BoundaryOfDeath
             Graphics.DrawMesh(MeshPool.plane10, matrixB, BoundaryTextures.MatB, 0, null, 0, matBlock);
 
             // Front (A)
-            Vector3 posA = exactPosition + frmVec;
+            Vector3 posA = exactPosition + frontVec;
             posA.y = AltitudeLayer.MoteOverhead.AltitudeFor();
             Matrix4x4 matrixA = Matrix4x4.TRS(posA, Quaternion.identity, new Vector3(3f, 1f, 3f));
             Graphics.DrawMesh(MeshPool.plane10, matrixA, BoundaryTextures.MatA, 0, null, 0, matBlock);
