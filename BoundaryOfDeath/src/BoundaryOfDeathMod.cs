@@ -40,7 +40,6 @@ namespace BoundaryOfDeath
         public static readonly Material MatC = MaterialPool.MatFrom("Things/Mote/BoundaryOfDeath_C", ShaderDatabase.TransparentPostLight);
     }
 
-    // --- C# Component ---
     public class CompProperties_GiveAbility : CompProperties
     {
         public AbilityDef ability;
